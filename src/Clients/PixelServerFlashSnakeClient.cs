@@ -175,7 +175,7 @@ namespace Pixel.Server.Clients
                                         }
 
                                         FlashSnakeDataSet.LevelsRow levelsRow = fsDataSet.Levels.NewLevelsRow();
-                                        levelsRow.FlashID = server.clients.IndexOf(this);
+                                        levelsRow.FlashID = gRow.FlashID;
                                         levelsRow.Status = "new";
                                         fsDataSet.Levels.AddLevelsRow(levelsRow);
 
