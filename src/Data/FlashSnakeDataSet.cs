@@ -38,14 +38,13 @@ namespace Pixel.Server.Data
             get { return pLevelData; }
         }
 
-        private static DataColumn AddKeyColumn(DataTable table, string name)
+        private static void AddKeyColumn(DataTable table, string name)
         {
             DataColumn column = table.Columns.Add(name, typeof(int));
             column.AutoIncrement = true;
             column.AutoIncrementSeed = 0;
             column.AutoIncrementStep = 1;
             table.PrimaryKey = new DataColumn[] { column };
-            return column;
         }
 
         #region Games
