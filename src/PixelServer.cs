@@ -59,13 +59,15 @@ namespace Pixel.Server
         {
             server = pixelServer;
             tcpCl = tcpClient;
-            Start();
         }
 
         public virtual void Dispose()
         {
-            if (server.clients.Contains(this))
-                server.clients.Remove(this);            
+            lock (server.clients)
+            {
+                if (!server.clients.Remove(this))
+                    return;
+            }
             if (tcpCl != null)
             {
                 tcpCl.Close();
@@ -232,6 +234,8 @@ namespace Pixel.Server
         private Control pMainThreadParent = null;
         internal List<PixelServerClient> clients = new List<PixelServerClient>();
         private PixelServerClientType pClientType = PixelServerClientType.Default;
+        private string pHyperTermUser = "admin";
+        private string pHyperTermPassword = "pass";
 
         public PixelServer()
         {
@@ -284,6 +288,34 @@ namespace Pixel.Server
         }
 
         [Category("Server")]
+        public string HyperTermUser
+        {
+            get
+            {
+                return pHyperTermUser;
+            }
+
+            set
+            {
+                pHyperTermUser = value;
+            }
+        }
+
+        [Category("Server")]
+        public string HyperTermPassword
+        {
+            get
+            {
+                return pHyperTermPassword;
+            }
+
+            set
+            {
+                pHyperTermPassword = value;
+            }
+        }
+
+        [Category("Server")]
         public int Port
         {
             get
@@ -320,8 +352,6 @@ namespace Pixel.Server
         private void ServerThreadProc()
         {
             serverThreadActive = true;
-            tcpListener = new TcpListener(pPort);
-            tcpListener.Start();
 
             while (serverActive)
             {
@@ -349,8 +379,12 @@ namespace Pixel.Server
 							break;
 					}
                     
-					clients.Add(servClient);
+                    lock (clients)
+                    {
+                        clients.Add(servClient);
+                    }
                     RaiseClientConnected(servClient);
+                    servClient.Start();
                 }
                 
                 Thread.Sleep(250);
@@ -389,6 +423,8 @@ namespace Pixel.Server
             if (pState != PixelServerState.Stopped)
                 Stop();
 
+            tcpListener = new TcpListener(pPort);
+            tcpListener.Start();
             serverActive = true;
             serverThread = new Thread(new ThreadStart(ServerThreadProc));
             serverThread.IsBackground = true;
@@ -408,16 +444,24 @@ namespace Pixel.Server
             {
                 while (serverThreadActive)
                 {
+                    if (pMainThreadParent != null && !pMainThreadParent.InvokeRequired)
+                        Application.DoEvents();
                     Thread.Sleep(50);
                 }
 
                 serverThread.Abort();
                 serverThread = null;
+                tcpListener.Stop();
             }
 
-            while (clients.Count > 0)
+            PixelServerClient[] listed;
+            lock (clients)
             {
-                clients[0].Dispose();
+                listed = clients.ToArray();
+            }
+            foreach (PixelServerClient client in listed)
+            {
+                client.Dispose();
             }
 
             RaiseServerStateChanged();

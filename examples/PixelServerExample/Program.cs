@@ -1,4 +1,5 @@
 using System;
+using System.Net.Sockets;
 using System.Windows.Forms;
 
 namespace Pixel.Server.Example
@@ -31,7 +32,17 @@ namespace Pixel.Server.Example
             server.ClientDisconnected += e => write("Client disconnected; clients: " + server.Clients.Count);
             server.DataReceived += e => write("Received " + e.Data.Length + " bytes: " + Utils.Conv.ByteArrayToString(e.Data).Replace('\0', ' '));
 
-            form.Load += (sender, e) => server.Start();
+            form.Load += (sender, e) =>
+            {
+                try
+                {
+                    server.Start();
+                }
+                catch (SocketException ex)
+                {
+                    write("Server not started: " + ex.Message);
+                }
+            };
             form.FormClosing += (sender, e) => server.Stop();
             Application.Run(form);
         }

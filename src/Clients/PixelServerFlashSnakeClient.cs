@@ -20,9 +20,12 @@ namespace Pixel.Server.Clients
         {
             gRow = fsDataSet.Games.AddGamesRow("", "");
 
-            foreach (PixelServerFlashSnakeClient cl in pixelServer.clients)
+            lock (pixelServer.clients)
             {
-                cl.Send(GetCommandXml("clients_updated", ""));
+                foreach (PixelServerFlashSnakeClient cl in pixelServer.clients)
+                {
+                    cl.Send(GetCommandXml("clients_updated", ""));
+                }
             }
         }
 
@@ -36,9 +39,12 @@ namespace Pixel.Server.Clients
                 fsDataSet.Games.AcceptChanges();
             }
 
-            foreach (PixelServerFlashSnakeClient cl in server.clients)
+            lock (server.clients)
             {
-                cl.Send(GetCommandXml("clients_updated", ""));
+                foreach (PixelServerFlashSnakeClient cl in server.clients)
+                {
+                    cl.Send(GetCommandXml("clients_updated", ""));
+                }
             }
         }
 
@@ -78,7 +84,7 @@ namespace Pixel.Server.Clients
             string str = "<?xml version=\"1.0\" encoding=\"utf-8\" standalone=\"yes\"?>";
             str += "<server_info>";
             str +=
-                "<time>" + DateTime.Now.ToString("dd.MM.yyyy hh:mm:ss") + "</time>" +
+                "<time>" + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + "</time>" +
                 "<n_clients>" + server.clients.Count.ToString() + "</n_clients>";
             str += "</server_info>\0";
 

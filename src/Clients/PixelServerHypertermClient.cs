@@ -64,7 +64,7 @@ namespace Pixel.Server.Clients
                 if (pInputStr.Length > 0)
                 {
                     cPass = pInputStr;
-                    if (cUser == pUser && cPass == pPass)
+                    if (cUser == server.HyperTermUser && cPass == server.HyperTermPassword)
                     {
                         pIsSigned = true;
                         Send("  Signed as: " + cUser + NewLine);
@@ -107,7 +107,7 @@ namespace Pixel.Server.Clients
 
                 case "info":
                     Send("  Server Info:" + NewLine);
-                    Send("\tServer time:\t\t" + DateTime.Now.ToString("dd.MM.yyyy hh:mm:ss") + NewLine);
+                    Send("\tServer time:\t\t" + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + NewLine);
                     Send("\tNumber of clients:\t" + server.clients.Count.ToString() + NewLine);
                     break;
 
@@ -256,7 +256,6 @@ namespace Pixel.Server.Clients
 
         #endregion
 
-        string pUser = "admin", pPass = "pass";
         string cUser = "", cPass = "";
 
         bool pIsSigned = false;

@@ -12,6 +12,7 @@ namespace Pixel.Server.Tests
         public void ConsoleSignsInEditsLinesAndRunsCommands()
         {
             PixelServer server = Peer.NewServer(PixelServer.PixelServerClientType.HyperTerm);
+            server.HyperTermPassword = "secret";
             List<string> inputs = new List<string>();
             server.ClientConnected += e => ((PixelServerHypertermClient)e.Client).InputComplete +=
                 (sender, args) => inputs.Add(((PixelServerHypertermClient)sender).InputString);
@@ -26,11 +27,11 @@ namespace Pixel.Server.Tests
                     peer.Expect("Login: ");
                     peer.Type("admin\r");
                     peer.Expect("Password: ");
-                    peer.Type("ad\r");
-                    Assert.Equal("**\r\n  Invalid credentials!\r\nLogin: ",
+                    peer.Type("pass\r");
+                    Assert.Equal("****\r\n  Invalid credentials!\r\nLogin: ",
                         peer.Expect("Login: "));
                     peer.Type("admin\r");
-                    peer.Type("pass\r");
+                    peer.Type("secret\r");
                     peer.Expect("Signed as: admin\r\n>");
 
                     peer.Type("help\r");
@@ -54,7 +55,7 @@ namespace Pixel.Server.Tests
                     peer.Type("close\r");
                     peer.Expect("Signed out...\r\nLogin: ");
                 }
-                Assert.Equal(new[] { "", "admin", "ad", "admin", "pass", "help", "info", "hello", "help", "close" }, inputs);
+                Assert.Equal(new[] { "", "admin", "pass", "admin", "secret", "help", "info", "hello", "help", "close" }, inputs);
             }
             finally
             {

@@ -1,4 +1,8 @@
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Pixel.Server.Tests
@@ -21,6 +25,13 @@ namespace Pixel.Server.Tests
             };
             server.ClientDisconnected += e => disconnected.Add(e.Client);
             server.DataReceived += e => serverData += Utils.Conv.ByteArrayToString(e.Data);
+
+            TcpListener holder = new TcpListener(IPAddress.Any, server.Port);
+            holder.Start();
+            Assert.Throws<SocketException>(() => server.Start());
+            Assert.Equal(PixelServer.PixelServerState.Stopped, server.State);
+            Assert.Equal(0, stateChanges);
+            holder.Stop();
 
             server.Start();
             Assert.Equal(PixelServer.PixelServerState.Listening, server.State);
@@ -47,6 +58,37 @@ namespace Pixel.Server.Tests
                 Assert.Contains(connected[1], disconnected);
                 Peer.WaitFor(() => peer.Closed, "the server to close the connection");
             }
+        }
+
+        [Fact]
+        public void StopOnTheFormThreadServesAConnectWaitingForIt()
+        {
+            PixelServer server = Peer.NewServer(PixelServer.PixelServerClientType.Default);
+            bool connectedOnFormThread = false;
+            Thread formThread = new Thread(() =>
+            {
+                Form form = new Form();
+                server.MainThreadParent = form;
+                server.ClientConnected += e => connectedOnFormThread = !form.InvokeRequired;
+                form.Shown += (sender, e) =>
+                {
+                    server.Start();
+                    using (TcpClient peer = new TcpClient())
+                    {
+                        peer.Connect(IPAddress.Loopback, server.Port);
+                        // The listener accepts it and waits for this thread to raise ClientConnected.
+                        Thread.Sleep(500);
+                        server.Stop();
+                    }
+                    form.Close();
+                };
+                Application.Run(form);
+            });
+            formThread.IsBackground = true;
+            formThread.Start();
+            Assert.True(formThread.Join(10000), "Stop on the form's thread did not return");
+            Assert.True(connectedOnFormThread);
+            Assert.Empty(server.Clients);
         }
     }
 }
