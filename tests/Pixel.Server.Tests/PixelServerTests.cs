@@ -76,8 +76,11 @@ namespace Pixel.Server.Tests
                     using (TcpClient peer = new TcpClient())
                     {
                         peer.Connect(IPAddress.Loopback, server.Port);
-                        // The listener accepts it and waits for this thread to raise ClientConnected.
-                        Thread.Sleep(500);
+                        // Once the listener lists it, it waits for this thread to raise ClientConnected.
+                        for (int i = 0; i < 250 && server.Clients.Count == 0; i++)
+                        {
+                            Thread.Sleep(20);
+                        }
                         server.Stop();
                     }
                     form.Close();
