@@ -169,7 +169,7 @@ namespace Pixel.Server.Clients
                         pass = false;
                         if (data[1] == 91)
                         {
-                            if (data[2] == 68)
+                            if (data[2] == MoveLeft[2])
                             {
                                 if (pInputPos > 0)
                                 {
@@ -179,7 +179,7 @@ namespace Pixel.Server.Clients
                                 
                             }
 
-                            else if (data[2] == 67)
+                            else if (data[2] == MoveRight[2])
                             {
                                 if (pInputPos < (pInputStr.Length))
                                 {
