@@ -213,21 +213,18 @@ namespace Pixel.Server.Clients
                 {
                     if (pInputMaxLen == 0 || pInputStr.Length < pInputMaxLen)
                     {
-                        int counter = 0;
                         char[] charArr = Utils.Conv.ByteArrayToCharArray(data);
                         foreach (char c in charArr)
                         {
                             if (Char.IsLetterOrDigit(c) || Char.IsPunctuation(c) || Char.IsWhiteSpace(c))
                             {
-                                char c1 = c;
-                                string outStr = c1 + pInputStr.Substring(pInputPos);
+                                string outStr = c + pInputStr.Substring(pInputPos);
                                 pInputPos++;
-                                bool mask = pPassInput;
-                                if (mask)
+                                if (pPassInput)
                                 {
                                     outStr = '*' + new string('*', (pInputStr.Length - pInputPos + 1));
                                     Send(outStr);
-                                    outStr = c1 + pInputStr.Substring(pInputPos - 1);
+                                    outStr = c + pInputStr.Substring(pInputPos - 1);
                                     if (outStr.Length > 1)
                                     {
                                         for (int i = 0; i < (outStr.Length - 1); i++)
@@ -244,7 +241,6 @@ namespace Pixel.Server.Clients
                                     }
                                 }
                                 pInputStr = pInputStr.Substring(0, pInputPos - 1) + outStr;
-                                counter++;
                             }
                         }
                     }
