@@ -117,9 +117,7 @@ namespace Pixel.Server.Clients
                 {
                     if (pos >= 0)
                     {
-                        string xmlStr = "";
-
-                        xmlStr += pCurStr.Substring(0, pos);
+                        string xmlStr = pCurStr.Substring(0, pos);
                         pCurStr = pCurStr.Substring(pos + 1);
 
                         try
@@ -169,7 +167,7 @@ namespace Pixel.Server.Clients
                                         int lvl_flashID = Convert.ToInt32(lvlNode.Attributes["flash_id"].Value);
                                         int lvl_w = Convert.ToInt32(lvlNode.Attributes["sw"].Value);
                                         int lvl_h = Convert.ToInt32(lvlNode.Attributes["sh"].Value);
-                                        XmlElement llvlData = (XmlElement)lvlNode["data"];
+                                        XmlElement lvlData = lvlNode["data"];
 
                                         {
                                             FlashSnakeDataSet.LevelsRow[] lrows = gRow.GetLevelsRows();
@@ -185,7 +183,7 @@ namespace Pixel.Server.Clients
                                         levelsRow.Status = "new";
                                         fsDataSet.Levels.AddLevelsRow(levelsRow);
 
-                                        foreach (XmlElement lNode in llvlData.ChildNodes)
+                                        foreach (XmlElement lNode in lvlData.ChildNodes)
                                         {
                                             FlashSnakeDataSet.LevelDataRow levelDataRow = fsDataSet.LevelData.NewLevelDataRow();
                                             levelDataRow.LevelID = levelsRow.ID;
