@@ -467,7 +467,7 @@ namespace Pixel.Server
             RaiseServerStateChanged();
         }
 
-        #region PixelServerState DataReceived event
+        #region PixelServer DataReceived event
 
 		event PixelServerDataEventHandler DataReceivedEvent;
 
@@ -495,7 +495,7 @@ namespace Pixel.Server
 
         #endregion
 
-        #region PixelServerState ServerStateChanged event
+        #region PixelServer ServerStateChanged event
 
 		event EventHandler ServerStateChangedEvent;
 
@@ -522,7 +522,7 @@ namespace Pixel.Server
 		}
         #endregion
 
-        #region PixelServerState ClientConnected event
+        #region PixelServer ClientConnected event
 
 		event PixelServerClientEventHandler ClientConnectedEvent;
 
@@ -549,7 +549,7 @@ namespace Pixel.Server
 		}
         #endregion
 
-        #region PixelServerState ClientDisconnected event
+        #region PixelServer ClientDisconnected event
 
 		event PixelServerClientEventHandler ClientDisconnectedEvent;
 
