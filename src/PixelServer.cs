@@ -390,7 +390,6 @@ namespace Pixel.Server
                 Thread.Sleep(250);
             }
 
-            tcpListener.Stop();
             serverActive = false;
             pState = PixelServerState.Stopped;
             serverThreadActive = false;
